@@ -846,7 +846,7 @@ public class BallController : MonoBehaviour
         ballzBadge.GetComponentInChildren<Text>().text = "balls +" + ballzBadgeCounter;
     }
 
-    public void RemoveBall(Ball ball2Delete, bool special)
+    public void RemoveBall(Ball ball2Delete, bool special = false)
     {
         for (int i = 0; i < 20; i++)
         {
