@@ -100,7 +100,7 @@ public static class Player
                 go.GetComponent<Renderer>().sharedMaterial.name.Replace(" (Instance)", ""), go.transform.localScale.x, p.x, p.z);
             // The drag that aims the shot at it, as Update turns a drag into an angle.
             double angle = Math.Atan2(p.x - c.point.position.x, p.z - c.point.position.z) * 180 / Math.PI;
-            if (Math.Abs(angle) <= 85 && p.z > c.point.position.z + 0.5f) s.AppendFormat("; drag {0:0}", -angle / 85 * Screen.width * 0.25);
+            if (Math.Abs(angle) <= 85 && p.z > c.point.position.z + 0.5f) s.Append("; drag " + (int)Math.Round(-angle / 85 * Screen.width * 0.25));
             s.Append("\n");
         }
         return s.ToString();
