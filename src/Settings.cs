@@ -94,15 +94,15 @@ public class Settings : MonoBehaviour
     }
 
     /// <summary>
-    /// True while an item that is not owned costs no more than the gems there are. The selected item
-    /// counts as owned.
+    /// True while an item that is not owned costs no more than the gems there are. The first item is
+    /// the default one and is always owned.
     /// </summary>
     public bool CanBuySomething()
     {
         int gems = PlayerPrefs.GetInt("gems");
         for (int i = 0; i < items.Length; i++)
         {
-            bool owned = i == PlayerPrefs.GetInt("selecteditem") || PlayerPrefs.GetInt("owneditem" + i) == 1;
+            bool owned = i == 0 || PlayerPrefs.GetInt("owneditem" + i) == 1;
             if (!owned && items[i].price <= gems)
             {
                 return true;
