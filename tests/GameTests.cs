@@ -430,7 +430,7 @@ public class GameTests
         Do("press OnPause", "wait 0.2");
         Assert.Equal(1, Alpha(C.pauseScreen));
         Do("drag 0");
-        Assert.True(Waiting.GetComponent<Rigidbody>().isKinematic);
+        Assert.True(ball.GetComponent<Rigidbody>().isKinematic);
         Do("press OnPlayFromPause", "wait 0.2", "drag 0");
         Assert.False(C.pauseScreen.activeSelf || ball.GetComponent<Rigidbody>().isKinematic);
     }
