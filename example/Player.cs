@@ -33,9 +33,9 @@ public static class Player
         string arg = part.Length > 1 ? part[1] : "";
         float number;
         bool isNumber = float.TryParse(arg, NumberStyles.Float, CultureInfo.InvariantCulture, out number);
-        if (verb == "press" && typeof(BallController).GetMethod(arg) != null)
+        if (verb == "press" && typeof(BallController).GetMethod(arg, Type.EmptyTypes) != null)
         {
-            typeof(BallController).GetMethod(arg).Invoke(BallController.Instance, null);
+            typeof(BallController).GetMethod(arg, Type.EmptyTypes).Invoke(BallController.Instance, null);
             Host.Frame();
         }
         else if (verb == "drag" && isNumber)
