@@ -48,19 +48,16 @@ public static class LeanTween
         return t;
     }
 
-    public static LTDescr scale(GameObject target, Vector3 to, float time)
+    public static LTDescr scale(GameObject target, Vector3 to, float time) { return ObjectTween(target, to, time, true); }
+
+    public static LTDescr move(GameObject target, Vector3 to, float time) { return ObjectTween(target, to, time, false); }
+
+    private static LTDescr ObjectTween(GameObject target, Vector3 to, float time, bool scale)
     {
         LTDescr t = value(0, 1, time);
         t.target = target;
-        t.scale = true;
+        t.scale = scale;
         t.toVector = to;
-        return t;
-    }
-
-    public static LTDescr move(GameObject target, Vector3 to, float time)
-    {
-        LTDescr t = scale(target, to, time);
-        t.scale = false;
         return t;
     }
 
