@@ -223,6 +223,7 @@ public class Ball : MonoBehaviour
             BallController.Instance.FailedBall(collision.collider.GetComponent<Ball>());
             BallController.Instance.RemoveBall(this);
             shouldStone = false;
+            return;
         }
 
 
