@@ -588,7 +588,7 @@ public class BallController : MonoBehaviour
     private void SpawnFirstPool(int count)
     {
         List<Material> tempMats = new List<Material>();
-        int ind = Random.Range(0, materials.Length - 2);
+        int ind = Random.Range(0, materials.Length - 1);
         tempMats.Add(materials[ind]);
         tempMats.Add(materials[ind + 1]);
         for (int i = 0; i < count; i++)
@@ -774,7 +774,6 @@ public class BallController : MonoBehaviour
             Vector3 scale = ingameScore.transform.localScale;
             updateScoreTweenId = LeanTween.scale(ingameScore.gameObject, scale * 1.15f, 0.4f).setEase(LeanTweenType.punch).setOnComplete(() => {
                 ingameScore.gameObject.transform.localScale = scale;
-            }).setOnComplete(() => {
                 updateScoreTweenId = -1;
             }).uniqueId;
         }
@@ -1000,7 +999,7 @@ public class BallController : MonoBehaviour
         readyObj.GetComponent<SphereCollider>().enabled = false;
         poolBalls.RemoveAt(ind);
         UpdateBallsCount();
-        MoveWaypoints(Random.value <= 0.5 ? waypoints2 : waypoints2, readyObj, 0);
+        MoveWaypoints(Random.value <= 0.5 ? waypoints : waypoints2, readyObj, 0);
     }
 
     private void MoveWaypoints(Waypoint[] way, GameObject moveObj, int index)
