@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using UnityEngine;
 using UnityEngine.UI;
@@ -33,9 +34,10 @@ public static class Player
         string arg = part.Length > 1 ? part[1] : "";
         float number;
         bool isNumber = float.TryParse(arg, NumberStyles.Float, CultureInfo.InvariantCulture, out number);
-        if (verb == "press" && typeof(BallController).GetMethod(arg, Type.EmptyTypes) != null)
+        MethodInfo handler = typeof(BallController).GetMethod(arg, Type.EmptyTypes);
+        if (verb == "press" && handler != null)
         {
-            typeof(BallController).GetMethod(arg, Type.EmptyTypes).Invoke(BallController.Instance, null);
+            handler.Invoke(BallController.Instance, null);
             Host.Frame();
         }
         else if (verb == "drag" && isNumber)
