@@ -100,12 +100,19 @@ public static class Player
             s.AppendFormat(CultureInfo.InvariantCulture, "{0} {1} size {2:0.00} at x {3:0.00} z {4:0.00}",
                 ball == null ? "gem" : go.GetComponent<Rigidbody>().isKinematic ? "waiting ball" : "ball",
                 go.GetComponent<Renderer>().sharedMaterial.name.Replace(" (Instance)", ""), go.transform.localScale.x, p.x, p.z);
-            // The drag that aims the shot at it, as Update turns a drag into an angle.
-            double angle = Math.Atan2(p.x - c.point.position.x, p.z - c.point.position.z) * 180 / Math.PI;
-            if (Math.Abs(angle) <= 85 && p.z > c.point.position.z + 0.5f) s.Append("; drag " + (int)Math.Round(-angle / 85 * Screen.width * 0.25));
+            int drag = DragAt(p);
+            if (Math.Abs(drag) <= Screen.width / 4 && p.z > c.point.position.z + 0.5f) s.Append("; drag " + drag);
             s.Append("\n");
         }
         return s.ToString();
+    }
+
+    // The drag that aims the shot at a point, as Update turns a drag into an angle.
+    public static int DragAt(Vector3 p)
+    {
+        Vector3 from = BallController.Instance.point.position;
+        double angle = Math.Atan2(p.x - from.x, p.z - from.z) * 180 / Math.PI;
+        return (int)Math.Round(-angle / 85 * Screen.width * 0.25);
     }
 
     private static float Alpha(Transform t)

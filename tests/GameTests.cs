@@ -313,7 +313,7 @@ public class GameTests
         Ready();
         string balls = C.ballsCounter.text;
         Vector3 gem = Host.Objects.Single(go => go.GetComponent<Gem>() != null).transform.position;
-        Shoot((int)System.Math.Round(-System.Math.Atan2(gem.x, gem.z + 4) * 180 / System.Math.PI / 85 * 270));
+        Shoot(Player.DragAt(gem));
         Do("wait 1");
         Assert.DoesNotContain(Host.Objects, go => go.GetComponent<Gem>() != null);
         Assert.Equal(1, PlayerPrefs.GetInt("gems"));
