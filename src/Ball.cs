@@ -34,7 +34,7 @@ public class Ball : MonoBehaviour
     /// <summary>
     /// LeanTween ids; -1 means no tween is running.
     /// </summary>
-    private int colorRoateTween = -1;
+    private int colorRotateTween = -1;
     private int pulseTweenId = -1;
     [HideInInspector]
     public Material sharedMaterial;
@@ -103,7 +103,7 @@ public class Ball : MonoBehaviour
         Color rimFrom = GetComponentInChildren<Renderer>().material.GetColor("_RimColor");
         Color rimTo = materialPool[Random.Range(0, materialPool.Length)].GetColor("_RimColor");
 
-        colorRoateTween = LeanTween.value(0, 1, 0.1f).setOnUpdate((float value) => {
+        colorRotateTween = LeanTween.value(0, 1, 0.1f).setOnUpdate((float value) => {
             if (gameObject != null)
             {
                 GetComponentInChildren<Renderer>().material.SetColor("_Color", Color.Lerp(from, to, value));
@@ -173,7 +173,7 @@ public class Ball : MonoBehaviour
         }
     }
 
-    void PunchScale()
+    void StartPulsing()
     {
         // Ping-pongs the rim every 0.1 s between its start colour and 40% toward black, warning
         // that the ball is one merge from exploding.
@@ -191,7 +191,7 @@ public class Ball : MonoBehaviour
     void OnDestroy()
     {
         CancelPulsing();
-        LeanTween.cancel(colorRoateTween);
+        LeanTween.cancel(colorRotateTween);
     }
 
     public void RestoreVelocity()
@@ -245,7 +245,7 @@ public class Ball : MonoBehaviour
                         collision.collider.GetComponent<Rigidbody>().isKinematic = true;
                         collision.collider.enabled = false;
                         // The merged ball continues with the faster of the two stored velocities.
-                        GetComponent<Rigidbody>().velocity = GetComponent<Ball>().lastVelocity.magnitude <= collision.collider.GetComponent<Ball>().lastVelocity.magnitude ? collision.collider.GetComponent<Ball>().lastVelocity : GetComponent<Ball>().lastVelocity;
+                        GetComponent<Rigidbody>().velocity = lastVelocity.magnitude <= collision.collider.GetComponent<Ball>().lastVelocity.magnitude ? collision.collider.GetComponent<Ball>().lastVelocity : lastVelocity;
 
 
 
@@ -297,7 +297,7 @@ public class Ball : MonoBehaviour
                                 LeanTween.scale(gameObject, new Vector3(scale, scale, scale), 0.1f);
                                 if (size == 4)
                                 {
-                                    PunchScale();
+                                    StartPulsing();
                                 }
 
                             });
