@@ -160,7 +160,7 @@ public class BallController : MonoBehaviour
     private Color arrowInitialColor;
     private Color ballsCounterInitialColor;
     private Vector3 cameraInitialPos;
-    private bool tutorialRuning;
+    private bool tutorialRunning;
 
     private void PlayButtonSound()
     {
@@ -362,7 +362,7 @@ public class BallController : MonoBehaviour
 
     private int additionalBallsButtonTween = -1; 
     private int shakeCameraId = -1;
-    private int hightlightTweenId = -1;
+    private int highlightTweenId = -1;
     private int updateScoreTweenId = -1;
     private int warningLoopId = -1;
 
@@ -447,11 +447,11 @@ public class BallController : MonoBehaviour
     private void StartTutorial()
     {
         PlayerPrefs.SetInt("tutorial", 1);
-        tutorialRuning = true;
+        tutorialRunning = true;
         Tutorial.SetActive(true);
         Tutorial.GetComponent<CanvasGroup>().alpha = 0f;
         LeanTween.value(0f, 1f, 0.2f).setOnUpdate((float value) => {
-            if (tutorialRuning)
+            if (tutorialRunning)
             {
                 Tutorial.GetComponent<CanvasGroup>().alpha = value;
             }
@@ -463,7 +463,7 @@ public class BallController : MonoBehaviour
 
     private void StopTutorial()
     {
-        tutorialRuning = false;
+        tutorialRunning = false;
         LeanTween.cancel(TutorialFinger);
         LeanTween.value(Tutorial.GetComponent<CanvasGroup>().alpha, 0f, 0.2f).setOnUpdate((float value) =>
         {
@@ -506,18 +506,18 @@ public class BallController : MonoBehaviour
         }
         presetIndex++;
 
-        int poll2Spawn = maxBallsCnt / 3;
+        int pool2Spawn = maxBallsCnt / 3;
         if (PlayerPrefs.GetInt("tutor") > 1)
         {
-            poll2Spawn = maxBallsCnt;
+            pool2Spawn = maxBallsCnt;
         }
         else
         {
             PlayerPrefs.SetInt("tutor", PlayerPrefs.GetInt("tutor") + 1);
         }
 
-        SpawnFirstPool(maxBallsCnt - poll2Spawn);
-        SpawnPool(poll2Spawn);
+        SpawnFirstPool(maxBallsCnt - pool2Spawn);
+        SpawnPool(pool2Spawn);
         PrepareNextBall();
 
         StartCoroutine(SpawnStartBalls());
@@ -849,24 +849,24 @@ public class BallController : MonoBehaviour
     {
         for (int i = 0; i < 20; i++)
         {
-            bool special2 = (ball2Delete.sharedMaterial != grayMaterial) && (i == 0 || i == 1) && started;
+            bool becomesBall = (ball2Delete.sharedMaterial != grayMaterial) && (i == 0 || i == 1) && started;
             GameObject randomBall = Instantiate(ball, ball2Delete.transform.position, Quaternion.identity) as GameObject;
-            randomBall.GetComponent<Ball>().mergeAfter = special2 == false ? Time.time + 100.0f : Time.time + 0.5f;
-            randomBall.transform.localScale = special2 == false ? Vector3.one * scales[Random.Range(0, scales.Length)] * 0.5f : ball.transform.localScale;
-            if (special2)
+            randomBall.GetComponent<Ball>().mergeAfter = becomesBall == false ? Time.time + 100.0f : Time.time + 0.5f;
+            randomBall.transform.localScale = becomesBall == false ? Vector3.one * scales[Random.Range(0, scales.Length)] * 0.5f : ball.transform.localScale;
+            if (becomesBall)
             {
-                randomBall.GetComponentInChildren<Renderer>().sharedMaterial = ball2Delete.GetComponent<Ball>().sharedMaterial;
+                randomBall.GetComponentInChildren<Renderer>().sharedMaterial = ball2Delete.sharedMaterial;
             }
             else 
             {
-                randomBall.GetComponentInChildren<Renderer>().material = ball2Delete.GetComponent<Ball>().sharedMaterial;
+                randomBall.GetComponentInChildren<Renderer>().material = ball2Delete.sharedMaterial;
                 randomBall.GetComponentInChildren<Renderer>().material.SetTexture("_MainTex", defaultTexture);
             }
             Vector3 randomDirection = Random.onUnitSphere;
             randomDirection.y = 0.0f;
             randomBall.transform.position = ball2Delete.transform.position + randomDirection * randomBall.transform.localScale.x * 1.5f;
             randomBall.GetComponent<Rigidbody>().velocity = randomDirection * strength * 0.3f;
-            if (!special2)
+            if (!becomesBall)
             {
                 LeanTween.scale(randomBall, Vector3.zero, 0.7f).setDelay(0.0f).setEase(LeanTweenType.easeInOutSine).setOnComplete(() => {
                     Destroy(randomBall);
@@ -888,16 +888,16 @@ public class BallController : MonoBehaviour
             {
                 ShowBallItems(ball2Delete.transform.position, ball2Delete.color);
                 ShowBallzBadge(3);
-                if (hightlightTweenId == -1)
+                if (highlightTweenId == -1)
                 {
                     hightlightImage.gameObject.SetActive(true);
                     hightlightImage.color = new Color(1.0f, 1.0f, 1.0f, 0.0f);
-                    hightlightTweenId = LeanTween.value(0.0f, special == false ? 0.2f : 0.3f, 0.1f).setLoopPingPong(1).setOnUpdate((float value) => {
+                    highlightTweenId = LeanTween.value(0.0f, special == false ? 0.2f : 0.3f, 0.1f).setLoopPingPong(1).setOnUpdate((float value) => {
                         Color color = hightlightImage.color;
                         color.a = value;
                         hightlightImage.color = color;
                     }).setOnComplete(() => {
-                        hightlightTweenId = -1;
+                        highlightTweenId = -1;
                         hightlightImage.gameObject.SetActive(false);
                     }).uniqueId;
                 }
@@ -1593,7 +1593,6 @@ public class BallController : MonoBehaviour
                     float deltaX = (startPos.x - Input.mousePosition.x) / Screen.width;
                     float deltaXClamp = Mathf.Clamp(deltaX / 0.25f, -1.0f, 1.0f) * 0.5f + 0.5f;
                     float rot = Mathf.Lerp(-85.0f, 85.0f, deltaXClamp);
-                    Vector3 dir = Quaternion.AngleAxis(rot, Vector3.up) * Vector3.forward;
                     spot.transform.rotation = Quaternion.AngleAxis(rot, Vector3.up) * spotInitialRotation;
                 }
             }
